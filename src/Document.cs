@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Xml;
+
+namespace SYRELIN.RosettaNet
+{
+    /// <summary>
+    /// Summary of one file's header. It accepts the namespaced DocumentHeader layout or the
+    /// unprefixed fromRole/toRole layout. After CheckDocument, an empty Message means a layout was
+    /// recognised.
+    /// </summary>
+    public class Document
+    {
+        private string _sndcontact;
+        private string _sndphone;
+        private string _sender;
+        private string _sendername;
+        private string _rcvcontact;
+        private string _rcvphone;
+        private string _receiver;
+        private string _receivername;
+        private string _doucmentId;
+        private string _version;
+        private string _message;
+        private string _id;
+        private string _creation;
+
+        /// <summary>
+        /// Every field starts empty except _creation, which stays null until a layout supplies it.
+        /// </summary>
+        public Document()
+        {
+            _id = ""; _doucmentId = "";  _version=""; _rcvcontact="";
+            _rcvphone="";  _receiver=""; _receivername=""; _sndcontact="";
+            _sndphone="";  _sender=""; _sendername = ""; _message="";
+        }
+        /// <summary>
+        /// Never throws on a missing, unreadable or malformed file; each failure is reported
+        /// through Message instead.
+        /// </summary>
+        public void CheckDocument(string FileName)
+        {
+            if (File.Exists(FileName))
+            {
+                try
+                {
+                    XmlDocument myXmlDoucment = new XmlDocument();
+                    myXmlDoucment.Load(FileName);
+                    // Namespaced layout: the root must have exactly two child nodes, and the first
+                    // one's name must end in DocumentHeader, whatever its prefix.
+                    if (myXmlDoucment.DocumentElement.ChildNodes.Count == 2 && myXmlDoucment.DocumentElement.ChildNodes[0].Name.EndsWith("DocumentHeader"))
+                    {
+                        // The root element name, including any prefix, becomes the document Name.
+                        _doucmentId = myXmlDoucment.DocumentElement.Name;
+                        foreach (XmlNode n in myXmlDoucment.DocumentElement.ChildNodes[0])
+                        {
+                            // Elements are matched by name suffix, so the prefix does not matter.
+                            // When several siblings match, the last one read wins.
+                            if (n.Name.EndsWith("DocumentInformation"))
+                            {
+                                foreach (XmlNode n1 in n.ChildNodes)
+                                {
+                                    if (n1.Name.EndsWith("Creation"))
+                                        _creation = n1.InnerText;
+
+                                    if (n1.Name.EndsWith("DocumentIdentification"))
+                                        foreach (XmlNode n2 in n1.ChildNodes)
+                                        {
+                                            if (n2.Name.EndsWith("Identifier"))
+                                                _id = n2.InnerText;
+
+                                            if (n2.Name.EndsWith("StandardDocumentIdentification"))
+                                                foreach (XmlNode n3 in n2.ChildNodes)
+                                                {
+                                                    if (n3.Name.EndsWith("Version"))
+                                                        _version = n3.InnerText;
+                                                }
+                                        }
+                                }
+                            }
+                            if (n.Name.EndsWith("Receiver"))
+                            {
+                                foreach (XmlNode n4 in n.ChildNodes)
+                                {
+                                    if (n4.Name.EndsWith("ContactInformation"))
+                                        foreach (XmlNode n5 in n4.ChildNodes)
+                                        {
+                                            if (n5.Name.EndsWith("Contact"))
+                                                _rcvcontact = n5.InnerText;
+
+                                            if (n5.Name.EndsWith("Phone"))
+                                                _rcvphone = n5.InnerText;
+                                        }
+
+                                    if (n4.Name.EndsWith("PartnerIdentification"))
+                                        foreach (XmlNode n6 in n4.ChildNodes)
+                                        {
+                                            if (n6.Name.EndsWith("PartnerName"))
+                                                _receivername = n6.InnerText;
+                                            if (n6.Name.EndsWith("DUNS"))
+                                                _receiver = n6.InnerText;
+                                        }
+                                }
+                            }
+                            if (n.Name.EndsWith("Sender"))
+                            {
+                                foreach (XmlNode n7 in n.ChildNodes)
+                                {
+                                    if (n7.Name.EndsWith("PartnerIdentification"))
+                                        foreach (XmlNode n8 in n7.ChildNodes)
+                                        {
+                                            if (n8.Name.EndsWith("PartnerName"))
+                                                _sendername = n8.InnerText;
+                                            if (n8.Name.EndsWith("DUNS"))
+                                                _sender = n8.InnerText;
+                                        }
+                                    if (n7.Name.EndsWith("ContactInformation"))
+                                        foreach (XmlNode n9 in n7.ChildNodes)
+                                        {
+                                            if (n9.Name.EndsWith("Contact"))
+                                                _sndcontact = n9.InnerText;
+
+                                            if (n9.Name.EndsWith("Phone"))
+                                                _sndphone = n9.InnerText;
+                                        }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        XmlNode from;
+                        XmlNode to;
+                        XmlNode thisId;
+                        XmlNode thisDate;
+
+                        // Unprefixed layout: these four elements are looked up directly under the
+                        // root.
+                        from = myXmlDoucment.DocumentElement.SelectSingleNode("fromRole");
+                        to = myXmlDoucment.DocumentElement.SelectSingleNode("toRole");
+                        thisId = myXmlDoucment.DocumentElement.SelectSingleNode("thisDocumentIdentifier");
+                        thisDate = myXmlDoucment.DocumentElement.SelectSingleNode("thisDocumentGenerationDateTime");
+
+                        // All four must exist; if any is missing the file is reported as not being
+                        // a RosettaNet document.
+                        if (from != null && to != null && thisId != null && thisDate != null)
+                        {
+                            _doucmentId = myXmlDoucment.DocumentElement.Name;
+                            // Takes the first child of each element whatever its name, e.g.
+                            // DateTimeStamp under thisDocumentGenerationDateTime.
+                            _creation = thisDate.ChildNodes[0].InnerText;
+                            _id = thisId.ChildNodes[0].InnerText;
+                            // This layout provides no version value here, so Version is left
+                            // empty.
+                            _version = "";
+                            _rcvcontact = to.SelectSingleNode("PartnerRoleDescription/ContactInformation/contactName/FreeFormText").InnerText;
+                            _rcvphone = to.SelectSingleNode("PartnerRoleDescription/ContactInformation/telephoneNumber/CommunicationsNumber").InnerText;
+                            _receivername = to.SelectSingleNode("PartnerRoleDescription/PartnerDescription/BusinessDescription/GlobalBusinessIdentifier").InnerText;
+                            _receiver = to.SelectSingleNode("PartnerRoleDescription/PartnerDescription/BusinessDescription/GlobalBusinessIdentifier").InnerText;
+                            _sendername = from.SelectSingleNode("PartnerRoleDescription/PartnerDescription/BusinessDescription/GlobalBusinessIdentifier").InnerText;
+                            _sender = from.SelectSingleNode("PartnerRoleDescription/PartnerDescription/BusinessDescription/GlobalBusinessIdentifier").InnerText;
+                            _sndcontact = from.SelectSingleNode("PartnerRoleDescription/ContactInformation/contactName/FreeFormText").InnerText;
+                            _sndphone = from.SelectSingleNode("PartnerRoleDescription/ContactInformation/telephoneNumber/CommunicationsNumber").InnerText;
+                        }
+                        else _message = "No es un Documento de RosettaNet";
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    // Covers load and parse errors and any missing sub-path in the unprefixed
+                    // layout. Fields assigned before the failure keep their values.
+                    _message = ex.Message;
+                }
+            }
+            else
+            {
+                _message = "No existe el archivo " + FileName;
+            }
+        }
+        public string SenderContact { get { return _sndcontact; } }
+        public string SenderContactPhone { get { return _sndphone; } }
+        public string SenderName { get { return _sendername; } }
+        public string Sender { get { return _sender; } }
+        public string ReceiverContact { get { return _rcvcontact; } }
+        public string ReceiverContactPhone { get { return _rcvphone; } }
+        public string ReceiverName { get { return _receivername; } }
+        public string Receiver { get { return _receiver; } }
+        public string Name { get { return _doucmentId; } }
+        public string Id { get { return _id; } }
+        public string Version { get { return _version; } }
+        public string Message { get { return _message; } }
+        /// <summary>
+        /// Null when neither layout set a creation date.
+        /// </summary>
+        public string Creation { get { return _creation; } }
+    }
+}
