@@ -135,17 +135,17 @@ namespace SYRELIN.RosettaNet
 
                 // When a folder named ExpLy exists, every file in it is run as a layout. Each
                 // writes to its own DirExp/ArcExp, and TargetFileName is ignored.
-                if (Directory.Exists(_mapfolder + "\\ExpLy")) {
+                if (Directory.Exists(Path.Combine(_mapfolder, "ExpLy"))) {
                     //Vamos a procesar más de un archivo
                     string file;
-                    string[] files = Directory.GetFiles(_mapfolder + "\\ExpLy");
+                    string[] files = Directory.GetFiles(Path.Combine(_mapfolder, "ExpLy"));
                     foreach (string f in files) {
                         file = f;
                         TransformToTxt(XMLSource, file, "");
                     }
                 } else {
-                    if (File.Exists(_mapfolder + "\\ExpLy.xml")) {
-                        TransformToTxt(XMLSource, _mapfolder + "\\ExpLy.xml", TargetFileName);
+                    if (File.Exists(Path.Combine(_mapfolder, "ExpLy.xml"))) {
+                        TransformToTxt(XMLSource, Path.Combine(_mapfolder, "ExpLy.xml"), TargetFileName);
                     }
                 }
             } catch {
@@ -176,9 +176,9 @@ namespace SYRELIN.RosettaNet
             _namespace = new XmlNamespaceManager(XMLOrigen.NameTable);
 
             XmlDocument namespacedoc;
-            if (File.Exists(_mapfolder + "\\Namespace.xml")) {
+            if (File.Exists(Path.Combine(_mapfolder, "Namespace.xml"))) {
                 namespacedoc = new XmlDocument();
-                namespacedoc.Load(_mapfolder + "\\Namespace.xml");
+                namespacedoc.Load(Path.Combine(_mapfolder, "Namespace.xml"));
                 foreach (XmlNode _node in namespacedoc.DocumentElement.ChildNodes) {
                     _namespace.AddNamespace(_node.Attributes["id"].InnerText, _node.Attributes["url"].InnerText);
                 }
@@ -218,7 +218,7 @@ namespace SYRELIN.RosettaNet
                     if (TargetFileName != "")
                         File.WriteAllText(TargetFileName, stringbuffer.ToString());
                     else
-                        File.WriteAllText(ExportDir + "\\" + ExportFile, stringbuffer.ToString());
+                        File.WriteAllText(Path.Combine(ExportDir, ExportFile), stringbuffer.ToString());
                 }
             } else {
                 _error = "No Es un Export Layout Válido";
@@ -334,9 +334,9 @@ namespace SYRELIN.RosettaNet
                                 // table entry or failed load leaves the value unchanged.
                                 retval = GetTextNode(XMLNode, _params[3]);
                                 try {
-                                    if (File.Exists(_mapfolder + "\\" + GetTextNode(XMLNode, _params[0]))) {
+                                    if (File.Exists(Path.Combine(_mapfolder, GetTextNode(XMLNode, _params[0])))) {
                                         XmlDocument _doctemp = new XmlDocument();
-                                        _doctemp.Load(_mapfolder + "\\" + GetTextNode(XMLNode, _params[0]));
+                                        _doctemp.Load(Path.Combine(_mapfolder, GetTextNode(XMLNode, _params[0])));
                                         // The table file is read from the map folder. The XPath it
                                         // builds is
                                         // TablaExterna/Conversion[keyElement=key]/resultElement,
