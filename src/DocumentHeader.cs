@@ -158,7 +158,7 @@ namespace SYRELIN.RosettaNet
         public string SenderContactName { get { return getInnerText("ssdh:Sender/uci:ContactInformation/uci:Contact"); } }
         public string SenderContactEmail { get { return getInnerText("ssdh:Sender/uci:ContactInformation/uci:Email"); } }
         public string SenderContactFax { get { return getInnerText("ssdh:Sender/uci:ContactInformation/uci:Fax"); } }
-        public string SenderContactIdentifier { get { return _node.SelectSingleNode("ssdh:Sender/uci:ContactInformation/uci:Identifier", _ns).InnerText; } }
+        public string SenderContactIdentifier { get { return getInnerText("ssdh:Sender/uci:ContactInformation/uci:Identifier"); } }
         public string SenderContactPhone { get { return getInnerText("ssdh:Sender/uci:ContactInformation/uci:Phone"); } }
         public string SenderPartnerName { get { return getInnerText("ssdh:Sender/upi:PartnerIdentification/upi:PartnerName"); } }
         public string SenderPartnerAuthority { get { return getInnerText("ssdh:Sender/upi:PartnerIdentification/ulc:AlternativeIdentifier/ulc:Authority"); } }
