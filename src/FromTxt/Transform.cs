@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Xml;
 
@@ -194,7 +195,7 @@ namespace SYRELIN.RosettaNet.FromTxt
         /// buffer: a line that ends this loop is left in it so the caller handles it next, without
         /// reading the file again.
         /// </summary>
-        private XmlNode HazLoop(string LoopId, XmlNode ImportLayout, ref StreamReader DataFile, XmlDocument XMLDoc, string RecordId, ref string ActualLine)
+        internal XmlNode HazLoop(string LoopId, XmlNode ImportLayout, ref StreamReader DataFile, XmlDocument XMLDoc, string RecordId, ref string ActualLine)
         {
             XmlNode LoopData = null;
             int LoopCount = 0;         //Indica el nesimo Ciclo de la Información
@@ -304,7 +305,7 @@ namespace SYRELIN.RosettaNet.FromTxt
 
         }
 
-        private string UserExitExport(string TransaccionId, string DllExterna, string DataSourceFileName)
+        internal string UserExitExport(string TransaccionId, string DllExterna, string DataSourceFileName)
         {
             try
             {
@@ -313,6 +314,8 @@ namespace SYRELIN.RosettaNet.FromTxt
 
                 if (TransaccionId != "")
                 {
+                    Type tipo = Array.Find(Assembly.LoadFrom(DllExterna).GetExportedTypes(), t => t.GetMethod("UserExitExport") != null);
+                    strEmpty = (string)tipo.GetMethod("UserExitExport").Invoke(Activator.CreateInstance(tipo), new object[] { TransaccionId, DataSourceFileName });
                 }
                 else
                 {
