@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Xml;
 using System.Collections.Generic;
 
@@ -69,9 +70,18 @@ namespace SYRELIN.RosettaNet
                     // gives href='Factura.Xsl'. An empty XSLFile adds no stylesheet.
                     myXmlOutput.AppendChild(myXmlOutput.CreateProcessingInstruction("xml-stylesheet", "type='text/xsl' href='" + XSLFile + ".Xsl'"));
                 }
+                string actualLine = "";
+                myXmlOutput.AppendChild(HazLoop("", importLy, ref dataFile, myXmlOutput, "", ref actualLine));
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                XmlTextWriter writer = new XmlTextWriter(OutputFileName, Encoding.GetEncoding(1252));
+                writer.Formatting = Formatting.Indented;
+                myXmlOutput.WriteTo(writer);
+                writer.Close();
+                dataFile.Close();
             }
             else
             {
+                UserExitExport(GetTextNode(importLy, "Id"), archExterno, TxtSourceFileName);
             }
         }
         /// <summary>
@@ -96,12 +106,11 @@ namespace SYRELIN.RosettaNet
         }
         private XmlNode HazLoop(string LoopId, XmlNode ImportLy, ref StreamReader DataFile, XmlDocument XMLDoc, string RecordId, ref string ActualLine)
         {
-            XmlNode node=null;
-            return node;
+            return new FromTxt.Transform().HazLoop(LoopId, ImportLy, ref DataFile, XMLDoc, RecordId, ref ActualLine);
         }
         private string UserExitExport(string TransaccionId, string DllExterna, string DataSourceFileName)
         {
-            return "";
+            return new FromTxt.Transform().UserExitExport(TransaccionId, Path.Combine(_transDir, DllExterna), DataSourceFileName);
         }
         /// <summary>
         /// The field definition must have Formato and Tipo as integers. Formato 1 or 3 with Tipo 2
