@@ -60,7 +60,6 @@ namespace SYRELIN.RosettaNet
             _user1 = ""; _user2 = "";
             if (archExterno == "")
             {
-                System.IO.StreamReader dataFile = new StreamReader(TxtSourceFileName);
                 // The declaration states Windows-1252, so the output must be written in that
                 // encoding to match it.
                 myXmlOutput.AppendChild(myXmlOutput.CreateProcessingInstruction("xml", "version='1.0' encoding='Windows-1252' standalone='yes'"));
@@ -71,13 +70,20 @@ namespace SYRELIN.RosettaNet
                     myXmlOutput.AppendChild(myXmlOutput.CreateProcessingInstruction("xml-stylesheet", "type='text/xsl' href='" + XSLFile + ".Xsl'"));
                 }
                 string actualLine = "";
-                myXmlOutput.AppendChild(HazLoop("", importLy, ref dataFile, myXmlOutput, "", ref actualLine));
+                System.IO.StreamReader dataFile = new StreamReader(TxtSourceFileName);
+                try
+                {
+                    myXmlOutput.AppendChild(HazLoop("", importLy, ref dataFile, myXmlOutput, "", ref actualLine));
+                }
+                finally
+                {
+                    dataFile.Close();
+                }
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 XmlTextWriter writer = new XmlTextWriter(OutputFileName, Encoding.GetEncoding(1252));
                 writer.Formatting = Formatting.Indented;
                 myXmlOutput.WriteTo(writer);
                 writer.Close();
-                dataFile.Close();
             }
             else
             {

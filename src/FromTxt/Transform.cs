@@ -39,6 +39,7 @@ namespace SYRELIN.RosettaNet.FromTxt
         {
             bool blnTermino = false;
             System.Xml.XmlNode DefinitionNode;
+            StreamReader Datos = null;
 
             try
             {
@@ -62,7 +63,7 @@ namespace SYRELIN.RosettaNet.FromTxt
                         if (ExternalDLL == "")
                         {
                             //Archivo Fuente de Datos en Formato Texto
-                            StreamReader Datos = new StreamReader(TxtSourceFileName);
+                            Datos = new StreamReader(TxtSourceFileName);
                             XmlProcessingInstruction newPI;
 
                             newPI = XMLDoc.CreateProcessingInstruction("xml", "version='1.0' encoding='UTF-8' standalone='yes'");
@@ -86,19 +87,20 @@ namespace SYRELIN.RosettaNet.FromTxt
 
                             //Guardar El Archivo XML Resultante
                             XMLDoc.Save(OutputFileName);
-                            Datos.Close();
 
                             blnTermino = true;
                         }
                         else
                         {
                             // When the layout names an Externo, the text file is not parsed here;
-                            // the result depends only on UserExitExport.
+                            // the result depends only on UserExitExport, whose answer is the error
+                            // description, empty when nothing failed.
                             string ErrorDescription;
 
                             ErrorDescription = UserExitExport(TransaccionID, ExternalDLL, TxtSourceFileName);
 
-                            blnTermino = (ErrorDescription != "");
+                            blnTermino = (ErrorDescription == "");
+                            if (!blnTermino) this._errorDesc = ErrorDescription;
                         }
                     }
                     else
@@ -112,6 +114,10 @@ namespace SYRELIN.RosettaNet.FromTxt
                 // Any exception, including layout or data errors, ends with a false result and its
                 // message.
                 this._errorDesc = ex.Message;
+            }
+            finally
+            {
+                if (Datos != null) Datos.Close();
             }
 
             return blnTermino;
@@ -230,8 +236,9 @@ namespace SYRELIN.RosettaNet.FromTxt
                 foreach (XmlNode RegisterNode in ImportLayout.SelectNodes("Registro"))
                 {
                     // IdPosIni is 1-based and the header is as long as RegId. For IdPosIni 1 and
-                    // RegId "H01", the header is the first three characters.
-                    string LineHeader = CurrLine.Substring(Convert.ToInt32(RegisterNode.SelectSingleNode("IdPosIni").InnerText) - 1, RegisterNode.SelectSingleNode("RegId").InnerText.Length);
+                    // RegId "H01", the header is the first three characters. A blank or shorter
+                    // line matches no record and is skipped.
+                    string LineHeader = ExtraeString(CurrLine, Convert.ToInt32(RegisterNode.SelectSingleNode("IdPosIni").InnerText), RegisterNode.SelectSingleNode("RegId").InnerText.Length);
 
                     if (RegisterNode.SelectSingleNode("RegId").InnerText == LineHeader)
                     {
@@ -320,6 +327,7 @@ namespace SYRELIN.RosettaNet.FromTxt
                 else
                 {
                     _errorDesc = "No se puede encontrar el ID del Mapa en el Export Layout";
+                    strEmpty = _errorDesc;
                 }
 
                 return strEmpty;
@@ -327,7 +335,7 @@ namespace SYRELIN.RosettaNet.FromTxt
             catch (Exception ex)
             {
                 _errorDesc = ex.Message;
-                return "";
+                return _errorDesc;
             }
         }
 

@@ -7,7 +7,8 @@ using Xunit;
 namespace SYRELIN.RosettaNet.Tests
 {
     /// <summary>
-    /// Plays the caller's assembly named by Externo: records what it received and answers from it.
+    /// Plays the caller's assembly named by Externo: records what it received and answers with no
+    /// error for FAC, an error text for any other transaction.
     /// </summary>
     public class RecordingExit
     {
@@ -16,7 +17,7 @@ namespace SYRELIN.RosettaNet.Tests
         public string UserExitExport(string TransaccionId, string DataSourceFileName)
         {
             Received = TransaccionId + "|" + DataSourceFileName;
-            return Received;
+            return TransaccionId == "FAC" ? "" : "Transaccion " + TransaccionId + " desconocida";
         }
     }
 
@@ -33,7 +34,7 @@ namespace SYRELIN.RosettaNet.Tests
                 + string.Format(Campo, "Registro", 1, 1, 3) + string.Format(Campo, "Codigo", 2, 0, 0) + string.Format(Campo, "Cantidad", 2, 0, 0) + "</Registro></Archivo>";
         }
 
-        const string Text = "H01F0001Ñandú Comercial\nD01|A100|10\nD01|B200|4\n";
+        const string Text = "H01F0001Ñandú Comercial\nD01|A100|10\n\nD01|B200|4\n";
 
         static void AssertFactura(XmlDocument xml)
         {
@@ -81,6 +82,9 @@ namespace SYRELIN.RosettaNet.Tests
             Assert.True(transform.GenArchivo(txt, Files.Write(dir, "ly.xml", Layout(dll)), Path.Combine(dir, "fac.xml"), ""));
             Assert.Equal("FAC|" + txt, RecordingExit.Received);
 
+            Assert.False(transform.GenArchivo(txt, Files.Write(dir, "otra.xml", Layout(dll).Replace("<Id>FAC</Id>", "<Id>OTRA</Id>")), Path.Combine(dir, "fac.xml"), ""));
+            Assert.Equal("Transaccion OTRA desconocida", transform.ErrorDescripcion);
+
             string noId = Files.Write(dir, "noid.xml", Layout(dll).Replace("<Id>FAC</Id>", "<Id></Id>"));
             Assert.False(transform.GenArchivo(txt, noId, Path.Combine(dir, "fac.xml"), ""));
             Assert.Equal("No se puede encontrar el ID del Mapa en el Export Layout", transform.ErrorDescripcion);
@@ -101,14 +105,17 @@ namespace SYRELIN.RosettaNet.Tests
         }
 
         [Fact]
-        public void TxtToXml_MissingTextOrInvalidLayout_Throws()
+        public void TxtToXml_BadInput_ThrowsAndReleasesTheText()
         {
             string dir = Files.NewDir();
             string layout = Files.Write(dir, "ly.xml", Layout(""));
             string output = Path.Combine(dir, "fac.xml");
+            string txt = Files.Write(dir, "fac.txt", Text);
 
             Assert.Throws<FileNotFoundException>(() => new Txt_to_XML().GenArchivo(Path.Combine(dir, "none.txt"), layout, output, ""));
-            Assert.Throws<ApplicationException>(() => new Txt_to_XML().GenArchivo(Files.Write(dir, "fac.txt", Text), Files.Write(dir, "bad.xml", "<Layout/>"), output, ""));
+            Assert.Throws<ApplicationException>(() => new Txt_to_XML().GenArchivo(txt, Files.Write(dir, "bad.xml", "<Layout/>"), output, ""));
+            Assert.Throws<DirectoryNotFoundException>(() => new Txt_to_XML().GenArchivo(txt, layout, Path.Combine(dir, "none", "fac.xml"), ""));
+            new FileStream(txt, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }
