@@ -354,17 +354,17 @@ namespace SYRELIN.RosettaNet
                             case "SUM":
                                 valor = 0;
                                 foreach (string _node in _params)
-                                    valor += Convert.ToInt32(GetTextNode(XMLNode, _node));
+                                    valor += Convert.ToDouble(GetTextNode(XMLNode, _node));
                                 retval = valor.ToString().Trim();
                                 break;
                             case "RES":
                                 bool _first = true;
                                 foreach (string _node in _params) {
                                     if (_first) {
-                                        valor = Convert.ToInt32(GetTextNode(XMLNode, _node));
+                                        valor = Convert.ToDouble(GetTextNode(XMLNode, _node));
                                         _first = false;
                                     } else {
-                                        valor -= Convert.ToInt32(GetTextNode(XMLNode, _node));
+                                        valor -= Convert.ToDouble(GetTextNode(XMLNode, _node));
                                     }
                                 }
                                 retval = valor.ToString().Trim();
@@ -374,10 +374,10 @@ namespace SYRELIN.RosettaNet
 
                                 foreach (string _node in _params) {
                                     if (_first) {
-                                        valor = Convert.ToInt32(GetTextNode(XMLNode, _node));
+                                        valor = Convert.ToDouble(GetTextNode(XMLNode, _node));
                                         _first = false;
                                     } else {
-                                        valor = valor * Convert.ToInt32(GetTextNode(XMLNode, _node));
+                                        valor = valor * Convert.ToDouble(GetTextNode(XMLNode, _node));
                                     }
                                 }
                                 retval = valor.ToString().Trim();
@@ -447,12 +447,12 @@ namespace SYRELIN.RosettaNet
         /// </summary>
         private string ProcesaXML(XmlNodeList Registros, XmlNode DataNode, string LoopId)
         {
+            // The start of this loop is kept so that every matched data node restarts at the
+            // same layout record. Example: a loop at record 2 with children 3 and 4 replays 2,
+            // 3, 4 for each node.
+            int _currecord = recordcount;
             try {
                 StringBuilder stringbuffer = new StringBuilder();
-                // The start of this loop is kept so that every matched data node restarts at the
-                // same layout record. Example: a loop at record 2 with children 3 and 4 replays 2,
-                // 3, 4 for each node.
-                int _currecord = recordcount;
                 XmlNode _record = Registros[_currecord];
 
                 string _loopid = GetTextNode(_record, "LoopID");
@@ -498,12 +498,15 @@ namespace SYRELIN.RosettaNet
                 // the while in TransformToTxt would call this again on the same record forever.
                 if (stringbuffer.ToString() == "") {
                     // Si no hay registros, y hay LoopMapNode, avanza un registro
-                    if (nodeloop) recordcount++;
+                    if (nodeloop && recordcount == _currecord) recordcount++;
                 }
 
                 return stringbuffer.ToString();
 
             } catch {
+                // A record that fails before the cursor moves, such as a MapaNodo with an
+                // undeclared prefix, is consumed so that the callers' loops go on.
+                if (recordcount == _currecord) recordcount++;
                 return "";
             }
         }
@@ -743,8 +746,8 @@ namespace SYRELIN.RosettaNet
 
             if (ImplicitPoint) retval = retval.Replace(".", "");
 
-            // The sign takes one position from the width before zero-padding. The final space-pad
-            // then uses this reduced width.
+            // The sign takes one position from the width before zero-padding, and gives it back
+            // before the final space-pad.
             if (ExplicitSign || isNegative) Lenght--;
 
             if (Lenght > 0 & Complete) retval = retval.PadLeft(Lenght, '0');
@@ -759,6 +762,7 @@ namespace SYRELIN.RosettaNet
                 if (isNegative) retval = "-" + retval;
             }
 
+            if (ExplicitSign || isNegative) Lenght++;
             if (Lenght > 0) {
                 if (LeftJustification) retval = retval.PadRight(Lenght, ' ');
                 else retval = retval.PadLeft(Lenght, ' ');

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SYRELIN.RosettaNet.Tests
@@ -41,12 +42,13 @@ namespace SYRELIN.RosettaNet.Tests
                     + "<Campo><Formato>3</Formato><Tipo>0</Tipo><Longitud>2</Longitud><Dato>NO</Dato><NodoCalifica>f:Nota</NodoCalifica></Campo>"
                     + "<Campo><Formato>1</Formato><Tipo>2</Tipo><Longitud>8</Longitud><PosDecimal>2</PosDecimal><PuntoImplicito>1</PuntoImplicito>"
                     + "<Complementa>1</Complementa><SignoExplicito>1</SignoExplicito><SignoPost>1</SignoPost><MapaNodo>f:Total</MapaNodo></Campo>"
+                    + "<Campo><Formato>1</Formato><Tipo>2</Tipo><Longitud>8</Longitud><PosDecimal>2</PosDecimal><MapaNodo>f:Total</MapaNodo></Campo>"
                     + Delimitado("CONCAT(\"#\",f:Cliente)"))
                 + Registro("D", "f:Detalle", "<Campo><Formato>0</Formato><Dato>DET</Dato></Campo>" + Delimitado("f:Codigo") + Delimitado("f:Cant")
                     + "<Campo><Formato>3</Formato><Tipo>0</Tipo><Longitud>3</Longitud><Dato>{Variable1}</Dato></Campo>")
                 + "</Archivo>";
 
-            Assert.Equal("ENCACME    0001250-#ACME|\nDETA1|3|F-9\nDETB2|4|F-9\n", Run(layout));
+            Assert.Equal("ENCACME    0001250-  -12.50#ACME|\nDETA1|3|F-9\nDETB2|4|F-9\n", Run(layout));
         }
 
         [Fact]
@@ -55,11 +57,24 @@ namespace SYRELIN.RosettaNet.Tests
             string layout = "<Archivo><Id>FAC</Id>" + Registro("", "", Delimitado("IF(f:Cliente,=,\"ACME\",\"A\",\"B\")") + Delimitado("IF(f:Total,>,\"0\",\"+\",\"-\")")
                 + Delimitado("SUBSTRING(f:Cliente,2,2)") + Delimitado("GETLAST(f:Folio,2)") + Delimitado("STRING(x)")
                 + Delimitado("SUM(f:Detalle[1]/f:Cant,f:Detalle[2]/f:Cant)") + Delimitado("RES(f:Detalle[2]/f:Cant,f:Detalle[1]/f:Cant)")
-                + Delimitado("MUL(f:Detalle[1]/f:Cant,f:Detalle[2]/f:Cant)") + Delimitado("DIV(f:Detalle[2]/f:Cant,0)")
+                + Delimitado("MUL(f:Detalle[1]/f:Cant,f:Detalle[2]/f:Cant)") + Delimitado("DIV(f:Detalle[2]/f:Cant,0)") + Delimitado("SUM(f:Total,f:Detalle[1]/f:Cant)")
                 + Delimitado("EXTERNALTABLE(\"tabla.xml\",\"Codigo\",\"Nombre\",f:Detalle[1]/f:Codigo)")
                 + Delimitado("EXTERNALTABLE(\"tabla.xml\",\"Codigo\",\"Nombre\",f:Detalle[2]/f:Codigo)")) + "</Archivo>";
 
-            Assert.Equal("A|-|CM|-9|x|7|1|12|0|Tornillo|B2|\n", Run(layout));
+            Assert.Equal("A|-|CM|-9|x|7|1|12|0|-9.5|Tornillo|B2|\n", Run(layout));
+        }
+
+        [Fact]
+        public void ToTxt_LoopRecordsThatGiveNothing_MoveToTheNextRecord()
+        {
+            string fin = Registro("", "", "<Campo><Formato>0</Formato><Dato>FIN</Dato></Campo>");
+            string undeclaredPrefix = "<Archivo><Id>FAC</Id>" + Registro("D", "g:Detalle", Delimitado("f:Codigo")) + fin + "</Archivo>";
+            string emptyLines = "<Archivo><Id>FAC</Id>" + Registro("D", "f:Detalle", "<Campo><Formato>0</Formato><Dato>DET</Dato></Campo>").Replace("<UsoMinimo>1", "<UsoMinimo>0") + fin + "</Archivo>";
+
+            Task<string> run = Task.Run(() => Run(undeclaredPrefix));
+            Assert.True(run.Wait(10000));
+            Assert.Equal("FIN\n", run.Result);
+            Assert.Equal("FIN\n", Run(emptyLines));
         }
 
         [Fact]
