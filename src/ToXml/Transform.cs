@@ -107,9 +107,10 @@ namespace SYRELIN.RosettaNet.ToXml
 			if (targer_node.InnerXml == "") 
 				targer_node.InnerText = GetDataSource(Element, NodeSource);
 
-            // An element is dropped when it ends with no content, unless the template marks it
-            // AlwaysPresent = "1"; an empty text value counts as no content.
-            if (targer_node.InnerXml == "" & always_present != "1")
+            // An element is dropped when it ends with no content and no attribute value (namespace
+            // declarations aside), unless the template marks it AlwaysPresent = "1"; an empty text
+            // value counts as no content.
+            if (targer_node.InnerXml == "" & targer_node.SelectNodes("@*").Count == 0 & always_present != "1")
 				targer_node = null;
 
 			return targer_node;

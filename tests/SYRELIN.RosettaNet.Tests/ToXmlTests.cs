@@ -20,6 +20,7 @@ namespace SYRELIN.RosettaNet.Tests
                 + "<Elemento type='node' name='Moneda'><Campo>Moneda</Campo><Texto>MXN</Texto></Elemento>"
                 + "<Elemento type='node' name='Nota'><Campo>Nota</Campo></Elemento>"
                 + "<Elemento type='node' name='Firma'><AlwaysPresent>1</AlwaysPresent></Elemento>"
+                + "<Elemento type='node' name='Ref'><Elemento type='attribute' name='folio'><Campo>Folio</Campo></Elemento></Elemento>"
                 + "<Elemento type='node' name='Linea'><LoopCampo>Detalle</LoopCampo><Elemento type='node' name='Codigo'><Campo>Codigo</Campo></Elemento></Elemento>"
                 + "</Elemento></Transform>");
             string target = Path.Combine(dir, "orden.xml");
@@ -29,7 +30,7 @@ namespace SYRELIN.RosettaNet.Tests
             var xml = new XmlDocument();
             xml.Load(target);
 
-            Assert.Equal("<po:Orden xmlns:po=\"urn:po\" folio=\"F1\"><po:Cliente>ACME</po:Cliente><Moneda>MXN</Moneda><Firma></Firma>"
+            Assert.Equal("<po:Orden xmlns:po=\"urn:po\" folio=\"F1\"><po:Cliente>ACME</po:Cliente><Moneda>MXN</Moneda><Firma></Firma><Ref folio=\"F1\"></Ref>"
                 + "<Linea><Codigo>A</Codigo></Linea><Linea><Codigo>B</Codigo></Linea></po:Orden>", xml.DocumentElement.OuterXml);
         }
     }
