@@ -52,76 +52,76 @@ namespace SYRELIN.RosettaNet
                     {
                         // The root element name, including any prefix, becomes the document Name.
                         _doucmentId = myXmlDoucment.DocumentElement.Name;
-                        foreach (XmlNode n in myXmlDoucment.DocumentElement.ChildNodes[0])
+                        foreach (XmlNode headerItem in myXmlDoucment.DocumentElement.ChildNodes[0])
                         {
                             // Elements are matched by name suffix, so the prefix does not matter.
                             // When several siblings match, the last one read wins.
-                            if (n.Name.EndsWith("DocumentInformation"))
+                            if (headerItem.Name.EndsWith("DocumentInformation"))
                             {
-                                foreach (XmlNode n1 in n.ChildNodes)
+                                foreach (XmlNode informationItem in headerItem.ChildNodes)
                                 {
-                                    if (n1.Name.EndsWith("Creation"))
-                                        _creation = n1.InnerText;
+                                    if (informationItem.Name.EndsWith("Creation"))
+                                        _creation = informationItem.InnerText;
 
-                                    if (n1.Name.EndsWith("DocumentIdentification"))
-                                        foreach (XmlNode n2 in n1.ChildNodes)
+                                    if (informationItem.Name.EndsWith("DocumentIdentification"))
+                                        foreach (XmlNode identificationItem in informationItem.ChildNodes)
                                         {
-                                            if (n2.Name.EndsWith("Identifier"))
-                                                _id = n2.InnerText;
+                                            if (identificationItem.Name.EndsWith("Identifier"))
+                                                _id = identificationItem.InnerText;
 
-                                            if (n2.Name.EndsWith("StandardDocumentIdentification"))
-                                                foreach (XmlNode n3 in n2.ChildNodes)
+                                            if (identificationItem.Name.EndsWith("StandardDocumentIdentification"))
+                                                foreach (XmlNode standardItem in identificationItem.ChildNodes)
                                                 {
-                                                    if (n3.Name.EndsWith("Version"))
-                                                        _version = n3.InnerText;
+                                                    if (standardItem.Name.EndsWith("Version"))
+                                                        _version = standardItem.InnerText;
                                                 }
                                         }
                                 }
                             }
-                            if (n.Name.EndsWith("Receiver"))
+                            if (headerItem.Name.EndsWith("Receiver"))
                             {
-                                foreach (XmlNode n4 in n.ChildNodes)
+                                foreach (XmlNode receiverItem in headerItem.ChildNodes)
                                 {
-                                    if (n4.Name.EndsWith("ContactInformation"))
-                                        foreach (XmlNode n5 in n4.ChildNodes)
+                                    if (receiverItem.Name.EndsWith("ContactInformation"))
+                                        foreach (XmlNode receiverContactItem in receiverItem.ChildNodes)
                                         {
-                                            if (n5.Name.EndsWith("Contact"))
-                                                _rcvcontact = n5.InnerText;
+                                            if (receiverContactItem.Name.EndsWith("Contact"))
+                                                _rcvcontact = receiverContactItem.InnerText;
 
-                                            if (n5.Name.EndsWith("Phone"))
-                                                _rcvphone = n5.InnerText;
+                                            if (receiverContactItem.Name.EndsWith("Phone"))
+                                                _rcvphone = receiverContactItem.InnerText;
                                         }
 
-                                    if (n4.Name.EndsWith("PartnerIdentification"))
-                                        foreach (XmlNode n6 in n4.ChildNodes)
+                                    if (receiverItem.Name.EndsWith("PartnerIdentification"))
+                                        foreach (XmlNode receiverPartnerItem in receiverItem.ChildNodes)
                                         {
-                                            if (n6.Name.EndsWith("PartnerName"))
-                                                _receivername = n6.InnerText;
-                                            if (n6.Name.EndsWith("DUNS"))
-                                                _receiver = n6.InnerText;
+                                            if (receiverPartnerItem.Name.EndsWith("PartnerName"))
+                                                _receivername = receiverPartnerItem.InnerText;
+                                            if (receiverPartnerItem.Name.EndsWith("DUNS"))
+                                                _receiver = receiverPartnerItem.InnerText;
                                         }
                                 }
                             }
-                            if (n.Name.EndsWith("Sender"))
+                            if (headerItem.Name.EndsWith("Sender"))
                             {
-                                foreach (XmlNode n7 in n.ChildNodes)
+                                foreach (XmlNode senderItem in headerItem.ChildNodes)
                                 {
-                                    if (n7.Name.EndsWith("PartnerIdentification"))
-                                        foreach (XmlNode n8 in n7.ChildNodes)
+                                    if (senderItem.Name.EndsWith("PartnerIdentification"))
+                                        foreach (XmlNode senderPartnerItem in senderItem.ChildNodes)
                                         {
-                                            if (n8.Name.EndsWith("PartnerName"))
-                                                _sendername = n8.InnerText;
-                                            if (n8.Name.EndsWith("DUNS"))
-                                                _sender = n8.InnerText;
+                                            if (senderPartnerItem.Name.EndsWith("PartnerName"))
+                                                _sendername = senderPartnerItem.InnerText;
+                                            if (senderPartnerItem.Name.EndsWith("DUNS"))
+                                                _sender = senderPartnerItem.InnerText;
                                         }
-                                    if (n7.Name.EndsWith("ContactInformation"))
-                                        foreach (XmlNode n9 in n7.ChildNodes)
+                                    if (senderItem.Name.EndsWith("ContactInformation"))
+                                        foreach (XmlNode senderContactItem in senderItem.ChildNodes)
                                         {
-                                            if (n9.Name.EndsWith("Contact"))
-                                                _sndcontact = n9.InnerText;
+                                            if (senderContactItem.Name.EndsWith("Contact"))
+                                                _sndcontact = senderContactItem.InnerText;
 
-                                            if (n9.Name.EndsWith("Phone"))
-                                                _sndphone = n9.InnerText;
+                                            if (senderContactItem.Name.EndsWith("Phone"))
+                                                _sndphone = senderContactItem.InnerText;
                                         }
                                 }
                             }
