@@ -25,13 +25,13 @@ namespace SYRELIN.RosettaNet.ToXml
 
 			_xmlTarger = new XmlDocument();
 			
-			XmlNode e1;
+			XmlNode temp_node;
 			// Top-level elements are appended straight to the document, so more than one produced
 			// here makes Save fail, since a document has only one root.
-			foreach(XmlNode el in _xmlTransform.DocumentElement.SelectNodes("Elemento[@type='node']"))
+			foreach(XmlNode n in _xmlTransform.DocumentElement.SelectNodes("Elemento[@type='node']"))
 			{
-				e1 = CreateNode(el, _xmlSource.DocumentElement);
-				if (e1 != null) _xmlTarger.AppendChild(e1);
+				temp_node = CreateNode(n, _xmlSource.DocumentElement);
+				if (temp_node != null) _xmlTarger.AppendChild(temp_node);
 			}
 
 			_xmlTarger.Save(XMLTarger);
@@ -39,7 +39,7 @@ namespace SYRELIN.RosettaNet.ToXml
 
 		private XmlNode CreateNode(XmlNode Element, XmlNode NodeSource)
 		{
-			XmlNode targer_node = _xmlTarger.CreateElement(Element.Attributes["name"].InnerText);
+			XmlNode targer_node;
 			string add_ns = GetInnerText(Element, "addns", "attribute");
 			string always_present = GetInnerText(Element, "AlwaysPresent");
 			string prefix = GetInnerText(Element, "prefix", "attribute");
