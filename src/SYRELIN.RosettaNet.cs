@@ -137,10 +137,8 @@ namespace SYRELIN.RosettaNet
                 // writes to its own DirExp/ArcExp, and TargetFileName is ignored.
                 if (Directory.Exists(Path.Combine(_mapfolder, "ExpLy"))) {
                     //Vamos a procesar más de un archivo
-                    string file;
                     string[] files = Directory.GetFiles(Path.Combine(_mapfolder, "ExpLy"));
-                    foreach (string f in files) {
-                        file = f;
+                    foreach (string file in files) {
                         TransformToTxt(XMLSource, file, "");
                     }
                 } else {
@@ -416,8 +414,7 @@ namespace SYRELIN.RosettaNet
                             // Multi-line values are flattened so that each output record stays on
                             // one line. The default replacement is "|@|", which ReplaceCrLf in the
                             // layout can override.
-                            string _nodostring = node.InnerText.Trim().Replace("\r\n", remplace_crlf);
-                            return _nodostring;
+                            return node.InnerText.Trim().Replace("\r\n", remplace_crlf);
                         } else {
                             return "";
                         }
@@ -469,8 +466,8 @@ namespace SYRELIN.RosettaNet
                         _record = Registros[recordcount];
                         stringbuffer.Append(ProcesaReg(node, _record));
                         recordcount++;
-                        // At the last layout record this index is past the end and throws. The
-                        // catch below then returns "" and drops everything this call has built.
+                        // At the last layout record this index is past the end and gives null;
+                        // the whiles below test recordcount before they use it.
                         _record = Registros[recordcount];
 
                         // Ciclo que procesa los descendientes directos del loop
@@ -554,8 +551,8 @@ namespace SYRELIN.RosettaNet
                             if (CalificaNodo(Field, ActualRecordData)) {
                                 if (_defval != "") {
                                     if (_defval.StartsWith("{") && _defval.EndsWith("}")) {
-                                        string _lcversion = _defval.Substring(1, _defval.Length - 2).ToUpper();
-                                        switch (_lcversion) {
+                                        string _keyword = _defval.Substring(1, _defval.Length - 2).ToUpper();
+                                        switch (_keyword) {
                                             case "CRLF":
                                                 _dato = "\r\n";
                                                 break;
@@ -567,9 +564,9 @@ namespace SYRELIN.RosettaNet
                                                 break;
 
                                             default:
-                                                if (_lcversion.StartsWith("VARIABLE")) {
+                                                if (_keyword.StartsWith("VARIABLE")) {
                                                     int _indice;
-                                                    if (int.TryParse(_lcversion.Substring(8), out _indice)) {
+                                                    if (int.TryParse(_keyword.Substring(8), out _indice)) {
                                                         // Variables are 1-based. An index out of range
                                                         // leaves the field empty.
                                                         if (_indice <= variablelist.Count & _indice > 0)
