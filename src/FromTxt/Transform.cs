@@ -316,21 +316,21 @@ namespace SYRELIN.RosettaNet.FromTxt
         {
             try
             {
-                string strEmpty = "";
+                string strErrorDesc = "";
 
 
                 if (TransaccionId != "")
                 {
                     Type tipo = Array.Find(Assembly.LoadFrom(DllExterna).GetExportedTypes(), t => t.GetMethod("UserExitExport") != null);
-                    strEmpty = (string)tipo.GetMethod("UserExitExport").Invoke(Activator.CreateInstance(tipo), new object[] { TransaccionId, DataSourceFileName });
+                    strErrorDesc = (string)tipo.GetMethod("UserExitExport").Invoke(Activator.CreateInstance(tipo), new object[] { TransaccionId, DataSourceFileName });
                 }
                 else
                 {
                     _errorDesc = "No se puede encontrar el ID del Mapa en el Export Layout";
-                    strEmpty = _errorDesc;
+                    strErrorDesc = _errorDesc;
                 }
 
-                return strEmpty;
+                return strErrorDesc;
             }
             catch (Exception ex)
             {
