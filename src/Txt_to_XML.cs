@@ -126,11 +126,11 @@ namespace SYRELIN.RosettaNet
         {
             string result = "";
             int Format = System.Convert.ToInt32(FieldDefinition.SelectSingleNode("Formato").InnerText);
-            int Typo = System.Convert.ToInt32(FieldDefinition.SelectSingleNode("Tipo").InnerText);
+            int Tipo = System.Convert.ToInt32(FieldDefinition.SelectSingleNode("Tipo").InnerText);
 
             if ((Format == 1 | Format == 3))
             {
-                if ((Typo == 2))
+                if ((Tipo == 2))
                 {
                     // Flags count as true only when their text is exactly "1". The fill character
                     // is the first character of Complementa. Justification is always passed as
@@ -172,7 +172,6 @@ namespace SYRELIN.RosettaNet
         {
             string aux = "";
             bool aIsNegativo = Value < 0;
-            bool dPad = true;
             if (Decimals > 0)
             {
                 aux = Value.ToString("0." + new string('0', Decimals));
